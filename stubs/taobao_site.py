@@ -94,8 +94,6 @@ class Proxy(http.server.BaseHTTPRequestHandler):
         self.send_header("Connection", "close")
         self.end_headers()
         self.wfile.write(body)
-        self.wfile.flush()
-        self.close_connection = True
 
 
 def main():
