@@ -215,14 +215,14 @@ namespace TalnoBex.TaoBaoSearch
         {
             // The marketplace shows 44 items per page and "s" is the item offset. pageIndex is
             // therefore zero-based: 0 gives s=0, 2 gives s=88.
-            int offset = 44;
-            int page = pageIndex * offset;
+            int pageSize = 44;
+            int offset = pageIndex * pageSize;
             // The keyword is encoded as GBK, and today's date goes into initiative_id. filter is
             // appended as-is, so it must start with "&" or be empty.
-            string UrlFormateTaobao = @"http://s.taobao.com/search?q=" + Common.Util.UrlEncode(txtKeyWord, "gbk") + "&commend=all&ssid=s5-e&search_type=item&sourceId=tb.index&initiative_id=tbindexz_" + DateTime.Now.ToString("yyyyMMdd") + "&s=" + page.ToString() + filter;
+            string UrlFormateTaobao = @"http://s.taobao.com/search?q=" + Common.Util.UrlEncode(txtKeyWord, "gbk") + "&commend=all&ssid=s5-e&search_type=item&sourceId=tb.index&initiative_id=tbindexz_" + DateTime.Now.ToString("yyyyMMdd") + "&s=" + offset.ToString() + filter;
             // string.Format leaves a URL without placeholders unchanged. A single literal "{" or
             // "}" in the URL would make it throw FormatException.
-            HttpWebRequest requestTaobao = (HttpWebRequest)WebRequest.Create(string.Format(UrlFormateTaobao, page, page));
+            HttpWebRequest requestTaobao = (HttpWebRequest)WebRequest.Create(string.Format(UrlFormateTaobao, offset, offset));
             requestTaobao.Method = "GET";
             requestTaobao.AllowAutoRedirect = true;
             requestTaobao.Timeout = 20000;
@@ -277,10 +277,10 @@ namespace TalnoBex.TaoBaoSearch
             List<Dictionary<string, object>> list = new List<Dictionary<string, object>>();
             // The mall shows 60 products per page, so pageIndex 1 gives s=60. The keyword is UTF-8
             // encoded here, unlike GetTaobao.
-            int offset = 60;
-            int page = pageIndex * offset;
-            string UrlFormateTmall = @"https://list.tmall.com/search_product.htm?q=" + Common.Util.UrlEncode(txtKeyWord, "utf-8") + "&type=p&s=" + page + filter;
-            HttpWebRequest requestTmall = (HttpWebRequest)WebRequest.Create(string.Format(UrlFormateTmall, page, page));
+            int pageSize = 60;
+            int offset = pageIndex * pageSize;
+            string UrlFormateTmall = @"https://list.tmall.com/search_product.htm?q=" + Common.Util.UrlEncode(txtKeyWord, "utf-8") + "&type=p&s=" + offset + filter;
+            HttpWebRequest requestTmall = (HttpWebRequest)WebRequest.Create(string.Format(UrlFormateTmall, offset, offset));
             requestTmall.Method = "GET";
             requestTmall.AllowAutoRedirect = true;
             requestTmall.Timeout = 20000;
