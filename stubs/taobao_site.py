@@ -2,7 +2,7 @@
 """A stand-in for the marketplace (s.taobao.com), its mall (list.tmall.com) and their login pages,
 which no machine here reaches. It is an HTTP proxy on 127.0.0.1, so the URLs in Search.cs stay as
 they are: point http_proxy (or WebRequest.DefaultWebProxy) at it. https comes through CONNECT and is
-served inside TLS with its own certificate, made on first start and imported for Mono.
+served inside TLS with its own certificate, made on first start and imported for Mono on each.
 Usage: python3 stubs/taobao_site.py PORT [SEARCH_LIMIT]
 """
 import html, http.server, json, os, ssl, subprocess, sys, time
